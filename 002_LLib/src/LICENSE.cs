@@ -158,7 +158,7 @@ namespace LLib
             {
                 // Any failure, including a failure while collecting hardware IDs, returns null
                 // without logging.
-                return JObject.Parse(REST.Request(url, RestSharp.Method.POST, data, "application/json").Content);
+                return JObject.Parse(REST.Request(url, RestSharp.Method.Post, data, "application/json").Content);
             }
             catch
             {

@@ -1,0 +1,1 @@
+namespace TwitterStandIn { public static class Program { public static void Main() { } } }

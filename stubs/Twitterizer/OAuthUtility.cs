@@ -51,7 +51,7 @@ namespace Twitterizer
             };
             // The request token's secret is not known here, so the token secret part of the key
             // stays empty.
-            string parameters = string.Join("&", oauth.Select(p => Escape(p.Key) + "=" + Escape(p.Value)).OrderBy(p => p, StringComparer.Ordinal));
+            string parameters = string.Join("&", oauth.Select(p => new[] { Escape(p.Key), Escape(p.Value) }).OrderBy(p => p[0], StringComparer.Ordinal).ThenBy(p => p[1], StringComparer.Ordinal).Select(p => p[0] + "=" + p[1]));
             string baseString = "POST&" + Escape(url) + "&" + Escape(parameters);
             using (var hmac = new HMACSHA1(Encoding.ASCII.GetBytes(Escape(consumerSecret) + "&")))
             {

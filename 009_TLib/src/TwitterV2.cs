@@ -1,0 +1,149 @@
+/*
+ * The second Twitter client, signed with the second app's keys: everything that writes (posts,
+ * replies, likes, retweets, follows, uploads). Each call returns false or empty on failure with
+ * Twitter's answer as its text; a post's text is the posted status.
+ */
+using Newtonsoft.Json.Linq;
+using RestSharp;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+
+namespace TLib
+{
+    public class TwitterV2 : Twitter
+    {
+        private const int CHUNK_SIZE = 1024 * 1024;
+
+        private bool Post(string path, Dictionary<string, string> parameters, out string text) =>
+            Call<JToken>(Method.Post, Api(path), parameters, out text) != null;
+
+        public bool LikeTweet(string id, out string error) => Post("/1.1/favorites/create.json", new Dictionary<string, string> { { "id", id } }, out error);
+
+        public bool Retweet(string id, out string error) => Post($"/1.1/statuses/retweet/{id}.json", null, out error);
+
+        public bool Unretweet(string id, out string error) => Post($"/1.1/statuses/unretweet/{id}.json", null, out error);
+
+        public bool FollowUser(string userId, out string error) => Post("/1.1/friendships/create.json", new Dictionary<string, string> { { "user_id", userId } }, out error);
+
+        public bool UnfollowUser(string userId, out string error) => Post("/1.1/friendships/destroy.json", new Dictionary<string, string> { { "user_id", userId } }, out error);
+
+        /// <summary>
+        /// Posts the text with the uploaded media; returns the new id_str, or "" on failure.
+        /// </summary>
+        public string Tweet(string text, JArray mediaIds, out string result)
+        {
+            var parameters = new Dictionary<string, string> { { "status", text ?? "" } };
+            if (mediaIds != null && mediaIds.Count > 0)
+            {
+                parameters["media_ids"] = string.Join(",", mediaIds.Select(m => (string)m));
+            }
+            return Update(parameters, out result);
+        }
+
+        /// <summary>
+        /// Replies to tweetId; with an owner the text starts with the mention.
+        /// </summary>
+        public string ReplyTweet(string status, string owner, string tweetId, out string result)
+        {
+            return Update(new Dictionary<string, string>
+            {
+                { "status", string.IsNullOrEmpty(owner) ? status : "@" + owner + " " + status },
+                { "in_reply_to_status_id", tweetId },
+                { "auto_populate_reply_metadata", "true" },
+            }, out result);
+        }
+
+        private string Update(Dictionary<string, string> parameters, out string result)
+        {
+            var status = Call<JObject>(Method.Post, Api("/1.1/statuses/update.json"), parameters, out result);
+            return (string)status?["id_str"] ?? "";
+        }
+
+        /// <summary>
+        /// Uploads one image in a single request; returns its media id, or "" on failure.
+        /// </summary>
+        public string UploadMedia(string path, out string error)
+        {
+            try
+            {
+                return MediaCommand(null, new Dictionary<string, byte[]> { { "media", File.ReadAllBytes(path) } }, out error);
+            }
+            catch (IOException e)
+            {
+                error = e.Message;
+                return "";
+            }
+        }
+
+        /// <summary>
+        /// Uploads a video or GIF in chunks (INIT, APPEND, FINALIZE) and waits while Twitter
+        /// processes it; stops between chunks when CancelProcess is set.
+        /// </summary>
+        public string UploadChunkedMedia(string path, out string error)
+        {
+            byte[] data;
+            try
+            {
+                data = File.ReadAllBytes(path);
+            }
+            catch (IOException e)
+            {
+                error = e.Message;
+                return "";
+            }
+            bool gif = Path.GetExtension(path).ToLower() == ".gif";
+            string mediaType = gif ? "image/gif" : Path.GetExtension(path).ToLower() == ".mov" ? "video/quicktime" : "video/mp4";
+            string mediaId = MediaCommand(new Dictionary<string, string>
+            {
+                { "command", "INIT" }, { "total_bytes", data.Length.ToString() }, { "media_type", mediaType }, { "media_category", gif ? "tweet_gif" : "tweet_video" },
+            }, null, out error);
+            if (string.IsNullOrEmpty(mediaId))
+            {
+                return "";
+            }
+
+            for (int index = 0; index * CHUNK_SIZE < data.Length; index++)
+            {
+                if (CancelProcess)
+                {
+                    error = "割り込み";
+                    return "";
+                }
+                var chunk = data.Skip(index * CHUNK_SIZE).Take(CHUNK_SIZE).ToArray();
+                var response = Send(Method.Post, Upload("/1.1/media/upload.json"),
+                    new Dictionary<string, string> { { "command", "APPEND" }, { "media_id", mediaId }, { "segment_index", index.ToString() } },
+                    new Dictionary<string, byte[]> { { "media", chunk } });
+                if (!response.IsSuccessful)
+                {
+                    error = response.Content ?? response.ErrorMessage;
+                    return "";
+                }
+            }
+
+            var finalize = Call<JObject>(Method.Post, Upload("/1.1/media/upload.json"), new Dictionary<string, string> { { "command", "FINALIZE" }, { "media_id", mediaId } }, out error);
+            while (finalize != null && ((string)finalize.SelectToken("processing_info.state") == "pending" || (string)finalize.SelectToken("processing_info.state") == "in_progress"))
+            {
+                Thread.Sleep(((int?)finalize.SelectToken("processing_info.check_after_secs") ?? 1) * 1000);
+                finalize = Call<JObject>(Method.Get, Upload("/1.1/media/upload.json"), new Dictionary<string, string> { { "command", "STATUS" }, { "media_id", mediaId } }, out error);
+            }
+            if (finalize == null || (string)finalize.SelectToken("processing_info.state") == "failed")
+            {
+                return "";
+            }
+            return mediaId;
+        }
+
+        private string MediaCommand(Dictionary<string, string> parameters, Dictionary<string, byte[]> media, out string error)
+        {
+            if (media == null)
+            {
+                return (string)Call<JObject>(Method.Post, Upload("/1.1/media/upload.json"), parameters, out error)?["media_id_string"] ?? "";
+            }
+            var response = Send(Method.Post, Upload("/1.1/media/upload.json"), parameters, media);
+            error = response.Content ?? response.ErrorMessage;
+            return response.IsSuccessful ? (string)JObject.Parse(response.Content)["media_id_string"] ?? "" : "";
+        }
+    }
+}

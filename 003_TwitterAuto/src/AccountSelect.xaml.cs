@@ -16,7 +16,6 @@ using MLib;
 using TLib;
 using ULib;
 using SLib;
-using static MLib.AccountAssist;
 using System.Threading;
 
 namespace TwitterAuto

@@ -1,6 +1,6 @@
 /*
- * String constants shared across the app: status values for items and wildcard patterns used as
- * file filters.
+ * Constants shared across the app: status values for items, the posting time modes and wildcard
+ * patterns used as file filters.
  */
 using System.Windows.Controls;
 
@@ -14,6 +14,12 @@ namespace TwitterAuto
         public static string IDLE = "idle";
         public static string SUCCESS = "success";
         public static string ERROR = "error";
+    }
+    public static class TIME_TYPE
+    {
+        public static int NONE = -1;
+        public static int INTERVAL = 0;
+        public static int SCHEDULE = 1;
     }
     public static class EXTENSION
     {

@@ -6,7 +6,6 @@
  * the hashtag, marked success or error, and the timer is re-armed. The init methods attach every
  * handler, so they must run before these events can fire.
  */
-using BTAuto;
 using MLib;
 using Newtonsoft.Json.Linq;
 using SLib;
@@ -19,7 +18,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Markup;
 using TLib;
-using TwitterAuto.Components;
 using ULib;
 using Utilities = ULib.Utilities;
 
@@ -293,7 +291,7 @@ namespace TwitterAuto
             {
                 if (TabMorning.IsRunning)
                 {
-                    if ((TabMorning.TtbTweets.IdleTweetsList.Count == 0 && !TweetConfig.Loop)
+                    if ((TabMorning.TtbTweets.IdleTweetsList.Count == 0 && !TabMorning.Config.Loop)
                         || TabMorning.TtbTweets.TweetsList.Count(t => t.Status != STATUS_TYPE.ERROR) == 0)
                     {
                         TabMorning.UpdateUIByRunning(false);

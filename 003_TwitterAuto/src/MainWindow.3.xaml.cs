@@ -290,7 +290,7 @@ namespace TwitterAuto
                         SQL.InsertLatestRTTweet(str, tweetId, AccountModel);
                     ++RetweetUserCount;
                     AddRetweetUserLog($"[{str}][{tweetId}] 成功したRT");
-                    AddLikeLog($"{RetweetUserConfig.Limit}件中{RetweetUserCount}件のRT完了");
+                    AddRetweetUserLog($"{RetweetUserConfig.Limit}件中{RetweetUserCount}件のRT完了");
                     // Once the cycle limit is reached, the count resets and the job waits
                     // MonitoringInterval minutes. The index and queue are kept, so the next tick
                     // continues with the tweets still queued.

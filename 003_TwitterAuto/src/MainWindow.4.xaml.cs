@@ -8,7 +8,6 @@
  * UnfollowTimer: each tick unfollows one account from a batch it fetches, honours a daily pause
  * window and sets the delay before the next tick.
  */
-using Controls;
 using CSVLib;
 using MLib;
 using SLib;
@@ -24,6 +23,7 @@ using System.Threading;
 using System.Timers;
 using System.Windows;
 using System.Windows.Controls;
+using TLib;
 using ULib;
 
 namespace TwitterAuto

@@ -543,7 +543,7 @@ namespace TwitterAuto
                 MessageBox.Show(ex.Message);
                 return;
             }
-            string uriString = "http://twitter.com/oauth/authenticate?oauth_token=" + Twitter.AccountInfor.OAuthInfor.GetTokenResponse();
+            string uriString = REG.Settings.TwitterApiUrl + "/oauth/authenticate?oauth_token=" + Twitter.AccountInfor.OAuthInfor.GetTokenResponse();
             try
             {
                 Dispatcher.Invoke((Action)delegate
@@ -573,7 +573,7 @@ namespace TwitterAuto
                 MessageBox.Show(ex.Message);
                 return;
             }
-            string uriString = "http://twitter.com/oauth/authenticate?oauth_token=" + TwitterV2.AccountInfor.OAuthInfor.GetTokenResponse();
+            string uriString = REG.Settings.TwitterApiUrl + "/oauth/authenticate?oauth_token=" + TwitterV2.AccountInfor.OAuthInfor.GetTokenResponse();
             try
             {
                 Dispatcher.Invoke((Action)delegate

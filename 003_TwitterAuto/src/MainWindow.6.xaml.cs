@@ -55,7 +55,7 @@ namespace TwitterAuto
 		private int FollowFollowerIndex = -1;
 
 		// ライセンス
-		private string Version = "";
+		private string Version = Assembly.GetExecutingAssembly().GetName().Version.ToString();
 		private LLib.LICENSE_STATUS LicenseStatus = LLib.LICENSE_STATUS.UNKNOWN;
 		/// <summary>
 		/// 300000 ms is five minutes, fired once per Start; TrialTimer instead repeats every
@@ -157,6 +157,7 @@ namespace TwitterAuto
 		public MainWindow()
 		{
 			InitializeComponent();
+			InitMutex();
 		}
 
 		private void Window_Loaded(object sender, RoutedEventArgs e)

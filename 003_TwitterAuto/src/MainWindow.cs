@@ -94,7 +94,7 @@ namespace TwitterAuto
                 JArray friends = Twitter.GetFriendship(followingUsers.Keys.ToList(), out string error);
                 if (friends == null)
                 {
-                    AddFollowLog($"友情を得ることができませんでした - {error}");
+                    AddUnfollowLog($"友情を得ることができませんでした - {error}");
                     UpdateUIByAutoUnfollowRunning(false);
                     // A failed lookup stops the whole run instead of retrying on the next tick.
                     return;

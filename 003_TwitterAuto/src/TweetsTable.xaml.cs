@@ -28,7 +28,6 @@ using System.Linq;
 using System.Text;
 using MessageBox = System.Windows.MessageBox;
 using static ULib.Utilities;
-using static MLib.AccountAssist;
 using static ULib.LOG;
 
 namespace TwitterAuto

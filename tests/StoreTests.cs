@@ -102,6 +102,39 @@ namespace Tests
         }
 
         [Fact]
+        public void MultiActionAndCommentTabs_KeepConfigAndRepliesPerAccount()
+        {
+            SQL.InsertMultiActionConfig(new MultiActionConfigModel { Type = 1, Usernames = new List<string> { "carol" }, IsFollow = true }, Alice);
+            SQL.UpdateCommentConfig(new CommentConfigModel { Users = new List<string> { "dave" }, Shuff = true }, Alice);
+            var kept = new ReplyModel { Text = "thanks!" };
+            var edited = new ReplyModel { Text = "first" };
+            SQL.InsertMultiActionReplies(new List<ReplyModel> { kept, edited, new ReplyModel { Text = "gone" } }, Alice);
+            edited.Text = "edited";
+            SQL.UpdateMultiActionReply(edited, Alice);
+            var replies = new List<ReplyModel>();
+            SQL.ReadMultiActionRepliesTable(ref replies, Alice);
+            SQL.DeleteMultiActionReply(replies[2], Alice);
+            SQL.InsertCommentReply(new ReplyModel { Text = "nice" }, Alice);
+
+            Assert.True(SQL.CheckMultiActionConfigExist(Alice));
+            Assert.Equal(new[] { "carol" }, SQL.GetMultiActionConfig(Alice).Usernames);
+            Assert.True(SQL.GetMultiActionConfig(Alice).IsFollow);
+            Assert.Equal(new[] { "dave" }, SQL.GetCommentConfig(Alice).Users);
+            Assert.Null(SQL.GetCommentConfig(Bob));
+            replies.Clear();
+            SQL.ReadMultiActionRepliesTable(ref replies, Alice);
+            Assert.Equal(new[] { "thanks!", "edited" }, replies.Select(r => r.Text));
+            replies.Clear();
+            SQL.ReadCommentRepliesTable(ref replies, Alice);
+            Assert.Equal("nice", replies.Single().Text);
+
+            SQL.DeleteAllMultiActionReplies(Alice);
+            replies.Clear();
+            SQL.ReadMultiActionRepliesTable(ref replies, Alice);
+            Assert.Empty(replies);
+        }
+
+        [Fact]
         public void MorningTweets_InsertManyAfterDeleteAll()
         {
             SQL.InsertMorningTweet(new TweetModel { Text = "old" }, Alice);

@@ -126,6 +126,7 @@ namespace TwitterAuto
                 UCCustomReply.UpdateAds(LicenseStatus, banner, url);
                 UCCustomRetweet.UpdateAds(LicenseStatus, banner, url);
                 TabMultiAction.UpdateAds(LicenseStatus, banner, url);
+                TabComment.UpdateAds(LicenseStatus, banner, url);
             }
         }
 

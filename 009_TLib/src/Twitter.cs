@@ -40,7 +40,7 @@ namespace TLib
         /// Sends one request. GET parameters go in the query; POST parameters go in a form body,
         /// or with media in a multipart body (not signed, as OAuth leaves multipart bodies out).
         /// </summary>
-        protected RestResponse Send(Method method, string url, Dictionary<string, string> parameters = null, Dictionary<string, byte[]> media = null, Dictionary<string, string> headers = null)
+        private RestResponse Send(Method method, string url, Dictionary<string, string> parameters = null, Dictionary<string, byte[]> media = null, Dictionary<string, string> headers = null)
         {
             parameters = parameters ?? new Dictionary<string, string>();
             headers = headers ?? new Dictionary<string, string>();
@@ -64,13 +64,14 @@ namespace TLib
         /// <summary>
         /// The answer as JSON on success; otherwise null, with the answer or the error as text.
         /// </summary>
-        protected T Call<T>(Method method, string url, Dictionary<string, string> parameters, out string text, Dictionary<string, string> headers = null) where T : JToken
+        protected T Call<T>(Method method, string url, Dictionary<string, string> parameters, out string text, Dictionary<string, string> headers = null, Dictionary<string, byte[]> media = null) where T : JToken
         {
             try
             {
-                var response = Send(method, url, parameters, null, headers);
+                var response = Send(method, url, parameters, media, headers);
                 text = string.IsNullOrEmpty(response.Content) ? response.ErrorMessage ?? response.StatusCode.ToString() : response.Content;
-                return response.IsSuccessful ? JToken.Parse(response.Content) as T : null;
+                // An empty answer to a successful call (an upload chunk) reads as an empty object.
+                return response.IsSuccessful ? JToken.Parse(string.IsNullOrEmpty(response.Content) ? "{}" : response.Content) as T : null;
             }
             catch (Exception e)
             {

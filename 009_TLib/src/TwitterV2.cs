@@ -68,7 +68,8 @@ namespace TLib
         {
             try
             {
-                return MediaCommand(null, new Dictionary<string, byte[]> { { "media", File.ReadAllBytes(path) } }, out error);
+                var media = new Dictionary<string, byte[]> { { "media", File.ReadAllBytes(path) } };
+                return (string)Call<JObject>(Method.Post, Upload("/1.1/media/upload.json"), null, out error, null, media)?["media_id_string"] ?? "";
             }
             catch (IOException e)
             {
@@ -93,12 +94,15 @@ namespace TLib
                 error = e.Message;
                 return "";
             }
-            bool gif = Path.GetExtension(path).ToLower() == ".gif";
-            string mediaType = gif ? "image/gif" : Path.GetExtension(path).ToLower() == ".mov" ? "video/quicktime" : "video/mp4";
-            string mediaId = MediaCommand(new Dictionary<string, string>
+            string url = Upload("/1.1/media/upload.json");
+            string extension = Path.GetExtension(path).ToLower();
+            var init = Call<JObject>(Method.Post, url, new Dictionary<string, string>
             {
-                { "command", "INIT" }, { "total_bytes", data.Length.ToString() }, { "media_type", mediaType }, { "media_category", gif ? "tweet_gif" : "tweet_video" },
-            }, null, out error);
+                { "command", "INIT" }, { "total_bytes", data.Length.ToString() },
+                { "media_type", extension == ".gif" ? "image/gif" : extension == ".mov" ? "video/quicktime" : "video/mp4" },
+                { "media_category", extension == ".gif" ? "tweet_gif" : "tweet_video" },
+            }, out error);
+            string mediaId = (string)init?["media_id_string"];
             if (string.IsNullOrEmpty(mediaId))
             {
                 return "";
@@ -111,39 +115,20 @@ namespace TLib
                     error = "割り込み";
                     return "";
                 }
-                var chunk = data.Skip(index * CHUNK_SIZE).Take(CHUNK_SIZE).ToArray();
-                var response = Send(Method.Post, Upload("/1.1/media/upload.json"),
-                    new Dictionary<string, string> { { "command", "APPEND" }, { "media_id", mediaId }, { "segment_index", index.ToString() } },
-                    new Dictionary<string, byte[]> { { "media", chunk } });
-                if (!response.IsSuccessful)
+                var chunk = new Dictionary<string, byte[]> { { "media", data.Skip(index * CHUNK_SIZE).Take(CHUNK_SIZE).ToArray() } };
+                if (Call<JToken>(Method.Post, url, new Dictionary<string, string> { { "command", "APPEND" }, { "media_id", mediaId }, { "segment_index", index.ToString() } }, out error, null, chunk) == null)
                 {
-                    error = response.Content ?? response.ErrorMessage;
                     return "";
                 }
             }
 
-            var finalize = Call<JObject>(Method.Post, Upload("/1.1/media/upload.json"), new Dictionary<string, string> { { "command", "FINALIZE" }, { "media_id", mediaId } }, out error);
-            while (finalize != null && ((string)finalize.SelectToken("processing_info.state") == "pending" || (string)finalize.SelectToken("processing_info.state") == "in_progress"))
+            var state = Call<JObject>(Method.Post, url, new Dictionary<string, string> { { "command", "FINALIZE" }, { "media_id", mediaId } }, out error);
+            while ((string)state?.SelectToken("processing_info.state") == "pending" || (string)state?.SelectToken("processing_info.state") == "in_progress")
             {
-                Thread.Sleep(((int?)finalize.SelectToken("processing_info.check_after_secs") ?? 1) * 1000);
-                finalize = Call<JObject>(Method.Get, Upload("/1.1/media/upload.json"), new Dictionary<string, string> { { "command", "STATUS" }, { "media_id", mediaId } }, out error);
+                Thread.Sleep(((int?)state.SelectToken("processing_info.check_after_secs") ?? 1) * 1000);
+                state = Call<JObject>(Method.Get, url, new Dictionary<string, string> { { "command", "STATUS" }, { "media_id", mediaId } }, out error);
             }
-            if (finalize == null || (string)finalize.SelectToken("processing_info.state") == "failed")
-            {
-                return "";
-            }
-            return mediaId;
-        }
-
-        private string MediaCommand(Dictionary<string, string> parameters, Dictionary<string, byte[]> media, out string error)
-        {
-            if (media == null)
-            {
-                return (string)Call<JObject>(Method.Post, Upload("/1.1/media/upload.json"), parameters, out error)?["media_id_string"] ?? "";
-            }
-            var response = Send(Method.Post, Upload("/1.1/media/upload.json"), parameters, media);
-            error = response.Content ?? response.ErrorMessage;
-            return response.IsSuccessful ? (string)JObject.Parse(response.Content)["media_id_string"] ?? "" : "";
+            return state == null || (string)state.SelectToken("processing_info.state") == "failed" ? "" : mediaId;
         }
     }
 }

@@ -24,10 +24,14 @@ namespace Xceed.Wpf.Toolkit
             set => SetValue(ValueProperty, value);
         }
 
-        private bool Showing;
+        private bool Showing, Reading;
 
         private void ShowValue()
         {
+            if (Reading)
+            {
+                return;
+            }
             Showing = true;
             Text = Value?.ToString("HH:mm") ?? "";
             Showing = false;
@@ -41,9 +45,11 @@ namespace Xceed.Wpf.Toolkit
                 return;
             }
             var date = (Value ?? DateTime.Today).Date;
+            Reading = true;
             Value = DateTime.TryParseExact(Text, new[] { "H:mm", "HH:mm" }, CultureInfo.InvariantCulture, DateTimeStyles.None, out var time)
                 ? date + time.TimeOfDay
                 : (DateTime?)null;
+            Reading = false;
         }
     }
 }

@@ -125,9 +125,10 @@ namespace TwitterAuto
                     TbiSettings.IsSelected = true;
                 }
             });
-            UpdateConfig();
+            // The other states' callers refresh the config and ads right after this call.
             if (isExpired)
             {
+                UpdateConfig();
                 UpdateAccountByRunning();
             }
         }

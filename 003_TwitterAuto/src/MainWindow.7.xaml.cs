@@ -129,8 +129,20 @@ namespace TwitterAuto
             if (isExpired)
             {
                 UpdateConfig();
-                UpdateAccountByRunning();
+                // Expiry stops every job through the stop path of its own button.
+                TweetRTTimer.Stop();
+                UpdateUIByTweetRunning(false);
+                TabMorning.UpdateUIByRunning(false);
+                UpdateUIByLikeRunning(false);
+                UpdateUIByLikeNewTweetRunning(false);
+                UpdateUIByRetweetUserRunning(false);
+                UpdateUIByRetweetTweetRunning(false);
+                UpdateUIByUnfollowRunning(false);
+                UpdateUIByAutoUnfollowRunning(false);
+                TabMultiAction.UpdateUIByRunning(false);
+                TabComment.UpdateUIByRunning(false);
             }
+            UpdateAccountByRunning();
         }
 
         #endregion

@@ -26,7 +26,6 @@ namespace Tests
             REG.Settings.TwitterUploadUrl = Host.Url;
             REG.Settings.KeyServiceUrl = Host.Url + "/keys";
             REG.Settings.UseProxy = false;
-            Twitter.CancelProcess = false;
         }
 
         public static OAuthInfor Keys(App app) => new OAuthInfor { ConsumerKey = app.ConsumerKey, ConsumerSecret = app.ConsumerSecret, BearerToken = app.BearerToken };

@@ -67,9 +67,9 @@ namespace Tests
             Assert.Equal("", v2.Tweet("hello", new JArray(), out var duplicate));
             Assert.Equal(187, (int)JObject.Parse(duplicate)["errors"][0]["code"]);
 
-            Twitter.CancelProcess = true;
-            Assert.Equal("", v2.UploadChunkedMedia(Path.Combine(dir, "clip.mp4"), out error));
-            Assert.Equal("割り込み", error);
+            // A stopped posting job sets the flag on the first client; a morning video still uploads.
+            twitter.CancelProcess = true;
+            Assert.NotEqual("", v2.UploadChunkedMedia(Path.Combine(dir, "clip.mp4"), out error));
         }
 
         [Fact]

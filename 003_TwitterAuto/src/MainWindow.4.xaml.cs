@@ -23,7 +23,6 @@ using System.Threading;
 using System.Timers;
 using System.Windows;
 using System.Windows.Controls;
-using TLib;
 using ULib;
 
 namespace TwitterAuto

@@ -21,9 +21,9 @@ namespace TLib
         public AccountInfor AccountInfor { get; set; } = new AccountInfor();
 
         /// <summary>
-        /// Set when the posting job stops; a chunked upload gives up between chunks.
+        /// Set on the first client when the posting job starts or stops.
         /// </summary>
-        public static bool CancelProcess { get; set; }
+        public bool CancelProcess { get; set; }
 
         /// <summary>
         /// True after the API answered that the app itself, not the user, is over its limit.

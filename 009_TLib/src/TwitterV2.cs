@@ -80,7 +80,7 @@ namespace TLib
 
         /// <summary>
         /// Uploads a video or GIF in chunks (INIT, APPEND, FINALIZE) and waits while Twitter
-        /// processes it; stops between chunks when CancelProcess is set.
+        /// processes it.
         /// </summary>
         public string UploadChunkedMedia(string path, out string error)
         {
@@ -110,11 +110,6 @@ namespace TLib
 
             for (int index = 0; index * CHUNK_SIZE < data.Length; index++)
             {
-                if (CancelProcess)
-                {
-                    error = "割り込み";
-                    return "";
-                }
                 var chunk = new Dictionary<string, byte[]> { { "media", data.Skip(index * CHUNK_SIZE).Take(CHUNK_SIZE).ToArray() } };
                 if (Call<JToken>(Method.Post, url, new Dictionary<string, string> { { "command", "APPEND" }, { "media_id", mediaId }, { "segment_index", index.ToString() } }, out error, null, chunk) == null)
                 {

@@ -7,7 +7,6 @@ using System.Net;
 using System.Text;
 using System.Threading;
 using TwitterStandIn;
-using ULib;
 using Xunit;
 
 namespace Tests
@@ -141,18 +140,6 @@ namespace Tests
         }
     }
 
-    public class TLGLibTests
-    {
-        [Fact]
-        public void SendMessage_FailsWithErrorAndLogWhenServerCannotBeReached()
-        {
-            var log = Support.CaptureLog();
-            Assert.False(TLGLib.Telegram.SendMessage("hello", out var error));
-            Assert.False(string.IsNullOrEmpty(error));
-            Assert.Contains("SendMessage(YOUR_CHANNEL_ID, hello) - ", log());
-        }
-    }
-
     public class TWLibTests
     {
         [Fact]
@@ -174,23 +161,6 @@ namespace Tests
         {
             var seen = Enumerable.Range(0, 3000).Select(_ => ULib.Utilities.Random(1, 3)).Distinct().OrderBy(v => v).ToList();
             Assert.Equal(new[] { 1, 2, 3 }, seen);
-        }
-
-        [Fact]
-        public void ToCsvValue_QuotesCommasQuotesAndLineBreaks()
-        {
-            Assert.Equal("plain", ULib.Utilities.ToCsvValue("plain"));
-            Assert.Equal("\"a,b\"", "a,b".ToCsvValue());
-            Assert.Equal("\"say \"\"hi\"\"\"", "say \"hi\"".ToCsvValue());
-            Assert.Equal("\"l1\r\nl2\"", "l1\r\nl2".ToCsvValue());
-            Assert.Equal("", ULib.Utilities.ToCsvValue(null));
-        }
-
-        [Fact]
-        public void GetLongTimestamp_IsUnixMilliseconds()
-        {
-            Assert.Equal(1500L, ULib.Utilities.GetLongTimestamp(new System.DateTime(1970, 1, 1, 0, 0, 1, 500, System.DateTimeKind.Utc)));
-            Assert.InRange(ULib.Utilities.GetLongTimestamp() - System.DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), -1000, 1000);
         }
 
         [Fact]

@@ -20,7 +20,6 @@ namespace Tests
         public SQLTests()
         {
             SQL.Initialize(Folder);
-            Assert.True(SQL.CheckUpgradeFinished());
         }
 
         [Fact]

@@ -105,7 +105,7 @@ namespace TwitterAuto
 
         /// <summary>
         /// Shows the licence state in the title bar and on the buttons and refreshes the ads; an
-        /// expired licence closes the feature tabs and account switching.
+        /// expired licence stops the running jobs and closes the feature tabs and account switching.
         /// </summary>
         private void UpdateUIByLicense(LICENSE_STATUS status)
         {

@@ -95,7 +95,8 @@ namespace TwitterAuto
             {
                 return;
             }
-            foreach (var account in AccountsList)
+            var accounts = this.Dispatcher.Invoke(() => new List<AccountModel>(AccountsList));
+            foreach (var account in accounts)
             {
                 var json = twitter.GetUserByScreenName(account.ScreenName, out error);
                 if (json != null)

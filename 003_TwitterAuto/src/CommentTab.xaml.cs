@@ -148,7 +148,8 @@ namespace TwitterAuto
 
         /// <summary>
         /// Each template is used once per round: the chosen item leaves IdleRepliesList. With three
-        /// templates, the fourth call finds the list empty and refills it first.
+        /// templates, the fourth call finds the list empty and refills it first. Null when nothing
+        /// can be refilled.
         /// </summary>
         public ReplyModel GetReplyTemplate()
         {
@@ -165,6 +166,7 @@ namespace TwitterAuto
                         RtbReply.IdleRepliesList.Add(item);
                     }
                 });
+                if (RtbReply.IdleRepliesList.Count == 0) return null;
             }
 
             // With shuffle on, the index comes from ULib.Utilities.Random over 0 to Count-1; with

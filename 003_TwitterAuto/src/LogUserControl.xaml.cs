@@ -1,8 +1,8 @@
 /*
  * Keeps a newest-first activity log capped at MAX_LOG entries, and an optional ad banner that
  * opens its link on click. The list is attached to the ListView on Loaded, so entries added
- * earlier are kept in the collection and appear once the control loads. AddLog is locked and
- * dispatched, so several worker threads can log at once.
+ * earlier are kept in the collection and appear once the control loads. AddLog is dispatched and
+ * locked on the UI thread, so several worker threads can log at once.
  */
 using MLib;
 using System;
@@ -48,9 +48,9 @@ namespace TwitterAuto
         }
         public void AddLog(string history)
         {
-            lock (LogObject)
+            Dispatcher.Invoke(() =>
             {
-                Dispatcher.Invoke(() =>
+                lock (LogObject)
                 {
                     // New entries go to the top. At 2000 entries, one insert makes 2001 and the
                     // loop then removes the last, oldest item.
@@ -59,8 +59,8 @@ namespace TwitterAuto
                     {
                         LogsList.RemoveAt(LogsList.Count - 1);
                     }
-                });
-            }
+                }
+            });
         }
         public void UpdateAds(LLib.LICENSE_STATUS license, string banner, string url)
         {

@@ -238,6 +238,11 @@ namespace TwitterAuto
                         TabMorning.TtbTweets.IdleTweetsList.Add(tweet);
                     }
                 });
+                if (TabMorning.TtbTweets.IdleTweetsList.Count == 0)
+                {
+                    TabMorning.UpdateUIByRunning(false);
+                    return;
+                }
             }
 
             // Noneツイートの中からランダムで選択する

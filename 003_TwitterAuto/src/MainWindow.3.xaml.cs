@@ -687,6 +687,8 @@ namespace TwitterAuto
                         }
                     });
                 }
+                if (IdleTweetsList.Count == 0)
+                    goto is_done;
                 #endregion
 
                 #region ランダム選択

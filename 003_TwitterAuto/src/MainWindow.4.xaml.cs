@@ -92,15 +92,27 @@ namespace TwitterAuto
 
         /// <summary>
         /// Runs on a background thread and replaces the account's posts with the CSV rows, clearing
-        /// both the on-screen list and the stored rows before reading the file. List changes go
-        /// through Dispatcher.Invoke because the list is bound to the UI.
+        /// both the on-screen list and the stored rows once the file is read; a file that cannot be
+        /// read is logged and changes nothing. List changes go through Dispatcher.Invoke because the
+        /// list is bound to the UI.
         /// </summary>
         private void ImportTweets(string filePath)
         {
+            List<string[]> rows;
+            try
+            {
+                rows = CSV.ReadFromFile(filePath, true, "UTF-8");
+            }
+            catch (System.Exception ex)
+            {
+                AddTweetLog("データのインポートに失敗しました - " + ex.Message);
+                LOG.AppendLog("Failed to import data - " + ex.Message);
+                return;
+            }
             Dispatcher.Invoke(() => TweetsList.Clear());
             SQL.DeleteAllTweets(AccountModel);
 
-            foreach (string[] csv in CSV.ReadFromFile(filePath, true, "UTF-8"))
+            foreach (string[] csv in rows)
             {
                 // Rows with fewer than three columns are skipped, and so are rows whose text,
                 // image and video columns are all empty, so numbering stays 1-based with no gaps.
@@ -136,7 +148,7 @@ namespace TwitterAuto
         private void ExportTweets(string filePath)
         {
             List<string> lines = new List<string>() { "テキスト,画像,ビデオ/GIF" };
-            foreach (TweetModel tweet in TweetsList)
+            foreach (TweetModel tweet in Dispatcher.Invoke(() => TweetsList.ToList()))
             {
                 List<string> line = new List<string>();
                 line.Add(Utilities.ToCsvValue(tweet.Text));
@@ -560,7 +572,7 @@ namespace TwitterAuto
         {
             new Thread(() =>
             {
-                foreach (TweetModel tweet in TweetsList)
+                foreach (TweetModel tweet in Dispatcher.Invoke(() => TweetsList.ToList()))
                 {
                     if (string.IsNullOrEmpty(tweet.Text) && string.IsNullOrEmpty(tweet.Images) && string.IsNullOrEmpty(tweet.Video))
                         continue;

@@ -710,7 +710,8 @@ namespace TwitterAuto
                 }
             }
 
-            if (!tab.RtbReply.RepliesList.Any(r => !r.IsEditing))
+            var reply = tab.GetReplyTemplate();
+            if (reply == null)
             {
                 tab.AddLog("コメント内容はありません");
                 tab.UpdateUIByRunning(false);
@@ -719,7 +720,7 @@ namespace TwitterAuto
             var user = config.Users[tab.UserIndex];
             var target = tab.TweetIdsList[0];
             tab.TweetIdsList.RemoveAt(0);
-            if (ReplyTweet(tab.GetReplyTemplate().Text, target.ScreenName, target.ID, out var error))
+            if (ReplyTweet(reply.Text, target.ScreenName, target.ID, out var error))
             {
                 if (SQL.CheckLatestCommentTweetExist(user, AccountModel)) SQL.UpdateLatestCommentTweet(user, target.ID, AccountModel);
                 else SQL.InsertLatestCommentTweet(user, target.ID, AccountModel);

@@ -290,9 +290,13 @@ namespace TwitterAuto
 
         private void BtnSaveSettings_Click(object sender, RoutedEventArgs e)
         {
+            // Both time pickers must hold a value; with either empty nothing is saved.
+            if (TpkPauseBegin.Value == null || TpkPauseEnd.Value == null)
+            {
+                MessageBox.Show("一時停止の時間を入力してください。");
+                return;
+            }
             REG.Settings.PauseInDuration = ChbPauseInDuration.IsChecked ?? false;
-            // Both time pickers must hold a value. Value is a nullable DateTime, and reading
-            // .Value on an empty picker throws.
             REG.Settings.PauseBeginHour = TpkPauseBegin.Value.Value.Hour;
             REG.Settings.PauseBeginMinute = TpkPauseBegin.Value.Value.Minute;
             REG.Settings.PauseEndHour = TpkPauseEnd.Value.Value.Hour;
@@ -750,10 +754,13 @@ namespace TwitterAuto
                         if (LikeIdsList.Count == 0)
                         {
                             AddLikeLog($"[{user}]ツイートはありません");
-                            // This path goes through StartNextLikeUser. After the last user it
-                            // restarts from the first user after one second without checking Loop.
-                            StartNextLikeUser();
-                            return;
+                            // After the last user this goes on to the same loop-or-stop
+                            // decision as a finished user below.
+                            if (LikeIndex < LikeConfig.LikerTweets.Count - 1)
+                            {
+                                StartNextLikeUser();
+                                return;
+                            }
                         }
                         break;
                     default:

@@ -28,6 +28,7 @@ namespace TwitterAuto
         public bool IsRunning = false;
         public MorningConfigModel Config = new MorningConfigModel();
         public string Hashtag = "";
+        System.Timers.Timer HashtagTimer;
 
         /// <summary>
         /// Fires once, 100 ms after each Start, because AutoReset is false.
@@ -165,6 +166,9 @@ namespace TwitterAuto
                 Interval = (tomorrow - now).TotalMilliseconds,
                 AutoReset = false,
             };
+            // A manual update replaces the pending midnight timer, so only one chain runs.
+            HashtagTimer?.Dispose();
+            HashtagTimer = timer;
             // Elapsed runs on a thread-pool thread, and each run schedules the next midnight, so
             // the tag renews daily for as long as the process lives.
             timer.Elapsed += (s, e) =>

@@ -129,7 +129,7 @@ namespace TwitterAuto
         {
             new Thread(() =>
             {
-                foreach (var reply in RepliesList)
+                foreach (var reply in this.Dispatcher.Invoke(() => new List<ReplyModel>(RepliesList)))
                 {
                     if (string.IsNullOrEmpty(reply.Text))
                     {
@@ -202,17 +202,29 @@ namespace TwitterAuto
         }
 
         /// <summary>
-        /// Called on a worker thread. The list is cleared first, then the first column of each CSV
-        /// row is added as a reply, skipping rows with no columns or an empty first cell.
+        /// Called on a worker thread. A file that cannot be read is reported and changes nothing.
+        /// Otherwise the list is cleared, then the first column of each CSV row is added as a
+        /// reply, skipping rows with no columns or an empty first cell.
         /// </summary>
         void ImportReplies(string filePath)
         {
+            List<string[]> rows;
+            try
+            {
+                rows = CSV.ReadFromFile(filePath, true, "UTF-8");
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show($"データのインポートに失敗しました - {ex.Message}");
+                LOG.AppendLog($"Failed to import data - {ex.Message}");
+                return;
+            }
             this.Dispatcher.Invoke(() =>
             {
                 RepliesList.Clear();
             });
 
-            foreach (var value in CSV.ReadFromFile(filePath, true, "UTF-8"))
+            foreach (var value in rows)
             {
                 if (value.Length < 1)
                 {
@@ -250,7 +262,7 @@ namespace TwitterAuto
                 "コメント"
             };
 
-            foreach (var reply in RepliesList)
+            foreach (var reply in this.Dispatcher.Invoke(() => new List<ReplyModel>(RepliesList)))
             {
                 csv.Add(reply.Text.ToCsvValue());
             }

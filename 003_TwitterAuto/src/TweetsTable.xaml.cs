@@ -107,16 +107,28 @@ namespace TwitterAuto
 
         /// <summary>
         /// Runs on the worker thread started by BtnImportTweets_Click, so only the collection
-        /// changes are sent to the UI thread.
+        /// changes are sent to the UI thread. A file that cannot be read is reported and changes
+        /// nothing.
         /// </summary>
         private void ImportTweets(string filePath)
         {
+            List<string[]> rows;
+            try
+            {
+                rows = CSV.ReadFromFile(filePath, true, "UTF-8");
+            }
+            catch (Exception e)
+            {
+                MessageBox.Show("データのインポートに失敗しました - " + e.Message);
+                AppendLog("Failed to import data - " + e.Message);
+                return;
+            }
             Dispatcher.Invoke(() =>
             {
                 // Clearing first makes imported rows number from 1 again.
                 TweetsList.Clear();
             });
-            foreach (var i in CSV.ReadFromFile(filePath, true, "UTF-8"))
+            foreach (var i in rows)
             {
                 // Rows with fewer than three fields are skipped, and fields after the third are
                 // ignored. Column order is text, images, video, the same order ExportTweets
@@ -159,7 +171,7 @@ namespace TwitterAuto
             {
                 "テキスト,画像,ビデオ/GIF"
             };
-            foreach (var tweet in TweetsList)
+            foreach (var tweet in Dispatcher.Invoke(() => TweetsList.ToList()))
             {
                 var tl = new List<string>();
                 tl.Add(tweet.Text.ToCsvValue());
@@ -340,7 +352,7 @@ namespace TwitterAuto
         {
             new Thread(() =>
             {
-                foreach (var tweet in TweetsList)
+                foreach (var tweet in Dispatcher.Invoke(() => TweetsList.ToList()))
                 {
                     if (!string.IsNullOrEmpty(tweet.Text) || !string.IsNullOrEmpty(tweet.Images) || !string.IsNullOrEmpty(tweet.Video))
                     {

@@ -68,6 +68,7 @@ namespace Tests
             using var host = new HttpHost(c =>
             {
                 if (c.Request.Url.AbsolutePath == "/attachment") c.Response.AddHeader("Content-Disposition", "attachment; filename=\"../report.csv\"");
+                if (c.Request.Url.AbsolutePath == "/params") c.Response.AddHeader("Content-Disposition", "attachment; filename=\"notes.txt\"; size=10");
                 HttpHost.Write(c, "DATA:" + c.Request.Url.AbsolutePath, "text/plain");
             });
             var dir = Support.NewFolder();
@@ -80,6 +81,14 @@ namespace Tests
             name = "";
             Assert.True(REST.DownloadFile(ref name, host.Url + "/files/data.txt", dir, 5000, out message), message);
             Assert.Equal("data.txt", name);
+
+            name = "";
+            Assert.True(REST.DownloadFile(ref name, host.Url + "/params", dir, 5000, out message), message);
+            Assert.Equal("notes.txt", name);
+
+            name = "";
+            Assert.True(REST.DownloadFile(ref name, host.Url + "/files/page.html?v=2", dir, 5000, out message), message);
+            Assert.Equal("page.html", name);
 
             name = "";
             Assert.False(REST.DownloadFile(ref name, host.Url + "/files/noextension", dir, 5000, out message));

@@ -21,7 +21,7 @@ namespace RQLib
                 options.UserAgent = userAgent;
             }
 
-            RestClient _client = new RestClient(options);
+            using RestClient _client = new RestClient(options);
             RestRequest request = new RestRequest(url, method);
 
             if (cookieContainer != null) request.CookieContainer = cookieContainer;
@@ -99,7 +99,7 @@ namespace RQLib
                 return false;
             }
 
-            WebClient client = new WebClient();
+            using WebClient client = new WebClient();
             var ret = client.DownloadDataTaskAsync(new Uri(url));
 
             try {
@@ -139,7 +139,7 @@ namespace RQLib
                 string header = client.ResponseHeaders["content-disposition"];
                 if (string.IsNullOrEmpty(header))
                 {
-                    outputFile = Path.GetFileName(url);
+                    outputFile = Path.GetFileName(new Uri(url).AbsolutePath);
                     // A name without a dot is rejected because the file type cannot be told from
                     // it.
                     if (string.IsNullOrEmpty(outputFile) || !outputFile.Contains("."))
@@ -150,10 +150,10 @@ namespace RQLib
                 }
                 else
                 {
-                    // Takes everything after the first "filename=" with quotes removed; if the
-                    // header has no "filename=", IndexOf gives -1 and the cut starts at index 8 of
-                    // the header.
-                    outputFile = FileNameFromHeader(header.Substring(header.IndexOf("filename=") + 9).Replace("\"", ""));
+                    // Takes what follows the first "filename=" up to the next ";", with quotes
+                    // removed; if the header has no "filename=", IndexOf gives -1 and the cut
+                    // starts at index 8 of the header.
+                    outputFile = FileNameFromHeader(header.Substring(header.IndexOf("filename=") + 9).Split(';')[0].Trim().Replace("\"", ""));
                     if (string.IsNullOrEmpty(outputFile) || !outputFile.Contains("."))
                     {
                         message = "Unknown content type (" + header + ")";

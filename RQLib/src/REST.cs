@@ -21,7 +21,7 @@ namespace RQLib
                 options.UserAgent = userAgent;
             }
 
-            using RestClient _client = new RestClient(options);
+            using RestClient client = new RestClient(options);
             RestRequest request = new RestRequest(url, method);
 
             if (cookieContainer != null) request.CookieContainer = cookieContainer;
@@ -65,22 +65,22 @@ namespace RQLib
                         
             if (files != null)
             {
-                foreach (KeyValuePair<string, string> criptor in files)
+                foreach (KeyValuePair<string, string> file in files)
                 {
-                    request.AddFile(criptor.Key, criptor.Value);
+                    request.AddFile(file.Key, file.Value);
                 }
             }
 
             if (bytes != null)
             {
-                foreach (KeyValuePair<string, byte[]> criptor in bytes)
+                foreach (KeyValuePair<string, byte[]> file in bytes)
                 {
                     // The key serves as both the form field name and the uploaded file name.
-                    request.AddFile(criptor.Key, criptor.Value, criptor.Key);
+                    request.AddFile(file.Key, file.Value, file.Key);
                 }
             }
 
-            return _client.Execute(request);
+            return client.Execute(request);
         }
 
         /// <summary>
@@ -161,13 +161,13 @@ namespace RQLib
                     }
                 }
 
-                string outputFile_ = Path.Combine(downloadDir, outputFile);
+                string outputPath = Path.Combine(downloadDir, outputFile);
 
                 // Applies only to names derived here; a caller-supplied outputFile is written as
                 // given.
-                if (outputFile_.Length > CONST.MAX_PATH_LENGTH)
+                if (outputPath.Length > CONST.MAX_PATH_LENGTH)
                 {
-                    int tooMuchLetters = outputFile_.Length - CONST.MAX_PATH_LENGTH;
+                    int tooMuchLetters = outputPath.Length - CONST.MAX_PATH_LENGTH;
                     string baseName = Path.GetFileNameWithoutExtension(outputFile);
                     // Trims only the base name so the extension survives; e.g. a 270-character
                     // path trims 15 letters, and a base name shorter than that becomes empty.

@@ -10,15 +10,15 @@ namespace TWLib
 {
     public class TwitterizerWrap
     {
-    private OAuthTokenResponse TokenResponse;
-    private OAuthTokenResponse TokenResponse2;
+    private OAuthTokenResponse RequestTokenResponse;
+    private OAuthTokenResponse AccessTokenResponse;
 
 
        public string GetTokenResponse(){
-        return TokenResponse.Token;
+        return RequestTokenResponse.Token;
        }
-       public void UpdateTokenResponse(string consumerKey, string consumerSecret, string callbackAddy){
-        TokenResponse = OAuthUtility.GetRequestToken(consumerKey,consumerSecret, callbackAddy);
+       public void UpdateTokenResponse(string consumerKey, string consumerSecret, string callbackAddress){
+        RequestTokenResponse = OAuthUtility.GetRequestToken(consumerKey,consumerSecret, callbackAddress);
        }
 
        public void UpdateTokenResponse(string tokenResponse){
@@ -37,7 +37,7 @@ namespace TWLib
                token_secret = match.Groups[2].Value;
             }
          }
-         TokenResponse = new OAuthTokenResponse()
+         RequestTokenResponse = new OAuthTokenResponse()
          {
             Token = token,
             TokenSecret = token_secret
@@ -45,15 +45,15 @@ namespace TWLib
         
        }
        public string GetTokenResponse2(){
-        return TokenResponse2.Token;
+        return AccessTokenResponse.Token;
        }
        public string GetTokenResponse2Secret(){
-        return TokenResponse2.TokenSecret;
+        return AccessTokenResponse.TokenSecret;
        }
        public void UpdateTokenResponse2(string consumerKey, string consumerSecret, string pin){
-        // With neither UpdateTokenResponse overload called first, TokenResponse is null and this
-        // throws.
-        TokenResponse2 = OAuthUtility.GetAccessToken(consumerKey,consumerSecret, TokenResponse.Token,pin);
+        // With neither UpdateTokenResponse overload called first, RequestTokenResponse is null
+        // and this throws.
+        AccessTokenResponse = OAuthUtility.GetAccessToken(consumerKey,consumerSecret, RequestTokenResponse.Token,pin);
        }
     }
 }

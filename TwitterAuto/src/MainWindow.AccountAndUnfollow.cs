@@ -248,8 +248,8 @@ namespace TwitterAuto
         {
             UpdateProfile();
 
-            AslAccountSellect.NewAccountSelected += AslAccountSellect_NewAccountSelected;
-            AslAccountSellect.AccountSelected += AslAccountSellect_AccountSelected;
+            AslAccountSelect.NewAccountSelected += AslAccountSelect_NewAccountSelected;
+            AslAccountSelect.AccountSelected += AslAccountSelect_AccountSelected;
             TwlLogin.BtnSend.Click += BtnTwlLoginSend_Click;
 
             UpdateAccountTimer.Elapsed += UpdateAccountTimer_Elapsed;
@@ -608,12 +608,12 @@ namespace TwitterAuto
         {
             Dispatcher.Invoke((Action)delegate
             {
-                AslAccountSellect.Visibility = Visibility.Visible;
+                AslAccountSelect.Visibility = Visibility.Visible;
             });
             new Thread((ThreadStart)delegate
             {
-                AslAccountSellect.InitAccountsList();
-                AslAccountSellect.UpdateAccountStates(Twitter);
+                AslAccountSelect.InitAccountsList();
+                AslAccountSelect.UpdateAccountStates(Twitter);
             }).Start();
         }
 
@@ -641,11 +641,11 @@ namespace TwitterAuto
         /// Swaps the picker for the PIN login panel and starts the v1 request-token flow on a
         /// worker thread.
         /// </summary>
-        private void AslAccountSellect_NewAccountSelected(object sender, EventArgs e)
+        private void AslAccountSelect_NewAccountSelected(object sender, EventArgs e)
         {
             Dispatcher.Invoke((Action)delegate
             {
-                AslAccountSellect.Visibility = Visibility.Hidden;
+                AslAccountSelect.Visibility = Visibility.Hidden;
                 TwlLogin.Visibility = Visibility.Visible;
             });
             new Thread((ThreadStart)delegate
@@ -658,12 +658,12 @@ namespace TwitterAuto
         /// Loads the stored tokens into both clients before checking, because both checks use those
         /// tokens. The &amp;&amp; means the v2 check is skipped when the v1 check fails.
         /// </summary>
-        private void AslAccountSellect_AccountSelected(object sender, AccountModel e)
+        private void AslAccountSelect_AccountSelected(object sender, AccountModel e)
         {
             AccountModel = e;
             Dispatcher.Invoke((Action)delegate
             {
-                AslAccountSellect.Visibility = Visibility.Hidden;
+                AslAccountSelect.Visibility = Visibility.Hidden;
             });
             Twitter.AccountInfor.OAuthInfor.AccessToken = AccountModel.AccessToken;
             Twitter.AccountInfor.OAuthInfor.AccessSecret = AccountModel.AccessTokenSecret;
@@ -683,7 +683,7 @@ namespace TwitterAuto
                     // On failure the picker is shown again so another account can be chosen.
                     Dispatcher.Invoke((Action)delegate
                     {
-                        AslAccountSellect.Visibility = Visibility.Visible;
+                        AslAccountSelect.Visibility = Visibility.Visible;
                     });
                     MessageBox.Show("再ログインするか、別のアカウントを使用してください。");
                 }

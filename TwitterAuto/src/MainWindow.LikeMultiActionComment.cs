@@ -148,9 +148,9 @@ namespace TwitterAuto
                     MessageBox.Show("Twitterアカウントにログインしてください。");
                     goto return_function;
                 }
-                if (!SaveLikeSettings(out var error1))
+                if (!SaveLikeSettings(out var error))
                 {
-                    MessageBox.Show(error1);
+                    MessageBox.Show(error);
                     goto return_function;
                 }
                 IsLikePausing = false;
@@ -208,9 +208,9 @@ namespace TwitterAuto
                     MessageBox.Show("Twitterアカウントにログインしてください。");
                     goto return_function;
                 }
-                if (!SaveLikeNewTweetSettings(out var error1))
+                if (!SaveLikeNewTweetSettings(out var error))
                 {
-                    MessageBox.Show(error1);
+                    MessageBox.Show(error);
                     goto return_function;
                 }
                 IsLikeNewTweetPausing = false;

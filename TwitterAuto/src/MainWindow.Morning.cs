@@ -59,14 +59,14 @@ namespace TwitterAuto
             // in milliseconds. Because the test is <=, a start at exactly 07:30:00 also waits a
             // day.
             DateTime now = DateTime.Now;
-            DateTime narita = new DateTime(now.Year, now.Month, now.Day, TabMorning.Config.Time.Hour, TabMorning.Config.Time.Minute, 0);
+            DateTime nextTime = new DateTime(now.Year, now.Month, now.Day, TabMorning.Config.Time.Hour, TabMorning.Config.Time.Minute, 0);
 
-            if (narita <= now)
+            if (nextTime <= now)
             {
-                narita = narita.AddDays(1);
+                nextTime = nextTime.AddDays(1);
             }
 
-            TabMorning.ActionTimer.Interval = (narita - now).TotalMilliseconds;
+            TabMorning.ActionTimer.Interval = (nextTime - now).TotalMilliseconds;
             // The timer is enabled only while running, so a stop also disables any pending shot.
             TabMorning.ActionTimer.Enabled = TabMorning.IsRunning;
         }
@@ -326,14 +326,14 @@ namespace TwitterAuto
                 // Same next-occurrence calculation as at start, so each post lands at the
                 // configured time on the following day.
                 DateTime now = DateTime.Now;
-                DateTime narita = new DateTime(now.Year, now.Month, now.Day, TabMorning.Config.Time.Hour, TabMorning.Config.Time.Minute, 0);
+                DateTime nextTime = new DateTime(now.Year, now.Month, now.Day, TabMorning.Config.Time.Hour, TabMorning.Config.Time.Minute, 0);
 
-                if (narita <= now)
+                if (nextTime <= now)
                 {
-                    narita = narita.AddDays(1);
+                    nextTime = nextTime.AddDays(1);
                 }
 
-                TabMorning.ActionTimer.Interval = (narita - now).TotalMilliseconds;
+                TabMorning.ActionTimer.Interval = (nextTime - now).TotalMilliseconds;
                 TabMorning.ActionTimer.Start();
             }
         }

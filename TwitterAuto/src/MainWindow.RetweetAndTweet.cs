@@ -276,7 +276,7 @@ namespace TwitterAuto
 
                 // Takes the oldest queued id and removes it before the call, so a failed retweet
                 // is not retried.
-                var str = RetweetUserConfig.Users[RetweetUserIndex];
+                var screenName = RetweetUserConfig.Users[RetweetUserIndex];
                 var tweetId = RetweetUserIdsList.First();
                 RetweetUserIdsList.RemoveAt(0);
 
@@ -284,12 +284,12 @@ namespace TwitterAuto
                 {
                     // After a success, this id becomes the user's stored mark, so later fetches
                     // stop at it. The queue runs oldest first, so the mark only moves forward.
-                    if (SQL.CheckLatestRTTweetExist(str, AccountModel))
-                        SQL.UpdateLatestRTTweet(str, tweetId, AccountModel);
+                    if (SQL.CheckLatestRTTweetExist(screenName, AccountModel))
+                        SQL.UpdateLatestRTTweet(screenName, tweetId, AccountModel);
                     else
-                        SQL.InsertLatestRTTweet(str, tweetId, AccountModel);
+                        SQL.InsertLatestRTTweet(screenName, tweetId, AccountModel);
                     ++RetweetUserCount;
-                    AddRetweetUserLog($"[{str}][{tweetId}] 成功したRT");
+                    AddRetweetUserLog($"[{screenName}][{tweetId}] 成功したRT");
                     AddRetweetUserLog($"{RetweetUserConfig.Limit}件中{RetweetUserCount}件のRT完了");
                     // Once the cycle limit is reached, the count resets and the job waits
                     // MonitoringInterval minutes. The index and queue are kept, so the next tick
@@ -302,8 +302,8 @@ namespace TwitterAuto
                         return;
                     }
                 }
-                else if (CheckTwitterKeyLimited(out var error1))
-                    AddRetweetUserLog(error1);
+                else if (CheckTwitterKeyLimited(out var limitedError))
+                    AddRetweetUserLog(limitedError);
 
                 if (!IsRetweetUserRunning)
                     goto return_function;
@@ -521,9 +521,9 @@ namespace TwitterAuto
                     MessageBox.Show("Twitterアカウントにログインしてください。");
                     goto return_function;
                 }
-                if (SaveRetweetUserSettings(out var error1) == false)
+                if (SaveRetweetUserSettings(out var error) == false)
                 {
-                    MessageBox.Show(error1);
+                    MessageBox.Show(error);
                     goto return_function;
                 }
                 IsRetweetUserPausing = false;
@@ -554,9 +554,9 @@ namespace TwitterAuto
                     MessageBox.Show("Twitterアカウントにログインしてください。");
                     goto return_function;
                 }
-                if (!SaveRetweetTweetSettings(out var error1))
+                if (!SaveRetweetTweetSettings(out var error))
                 {
-                    MessageBox.Show(error1);
+                    MessageBox.Show(error);
                     goto return_function;
                 }
                 IsRetweetTweetPausing = false;
@@ -665,10 +665,10 @@ namespace TwitterAuto
             // Finds schedule entries that are not being edited and match the current hour and
             // minute. Date and seconds are ignored, so an entry at 08:30 matches during 08:30
             // every day.
-            var tmps = TweetScheduleList.Where(s => s.IsEditing == false && s.Time.Hour == now.Hour && s.Time.Minute == now.Minute);
+            var dueSchedules = TweetScheduleList.Where(s => s.IsEditing == false && s.Time.Hour == now.Hour && s.Time.Minute == now.Minute);
             // Type 0 posts on every tick. Type 1 posts only in a minute with at least one match,
             // and posts a single tweet however many entries match.
-            if (TweetConfig.TweetTimeType != 1 || tmps.Count() > 0) //ランダム方式、または分毎の設定件数が一つ以上
+            if (TweetConfig.TweetTimeType != 1 || dueSchedules.Count() > 0) //ランダム方式、または分毎の設定件数が一つ以上
             {
                 var errorText = "";
 
@@ -749,8 +749,8 @@ namespace TwitterAuto
                 }
                 else
                 {
-                    if (CheckTwitterKeyLimited(out var error1))
-                        AddTweetLog(error1);
+                    if (CheckTwitterKeyLimited(out var limitedError))
+                        AddTweetLog(limitedError);
                     try
                     {
                         var jObject = (JObject)JObject.Parse(errorText);
@@ -936,7 +936,7 @@ namespace TwitterAuto
             {
                 // Images holds one path per line. Each is uploaded in order, ids keep that order,
                 // and the first failed upload aborts with that upload's error.
-                foreach (var videoPath in tweet.Images.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries))
+                foreach (var imagePath in tweet.Images.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries))
                 {
                     // Checked before each upload so a stop request takes effect between files.
                     if (IsTweetRunning == false)
@@ -944,7 +944,7 @@ namespace TwitterAuto
                         error = "割り込み";
                         return false;
                     }
-                    var id = TwitterV2.UploadMedia(videoPath, out error);
+                    var id = TwitterV2.UploadMedia(imagePath, out error);
                     if (string.IsNullOrEmpty(id))
                         return false;
                     mediaIds.Add(id);

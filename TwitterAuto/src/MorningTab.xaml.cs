@@ -123,37 +123,37 @@ namespace TwitterAuto
         {
             // 今日のハッシュタグを確定する
             DateTime now = DateTime.Now;
-            string noun = "";
+            string weekdayLetter = "";
             // Each weekday maps to a fixed one-letter suffix placed at the end of the tag.
             switch (now.DayOfWeek)
             {
                 case DayOfWeek.Monday:
-                    noun = "g";
+                    weekdayLetter = "g";
                     break;
                 case DayOfWeek.Tuesday:
-                    noun = "k";
+                    weekdayLetter = "k";
                     break;
                 case DayOfWeek.Wednesday:
-                    noun = "s";
+                    weekdayLetter = "s";
                     break;
                 case DayOfWeek.Thursday:
-                    noun = "m";
+                    weekdayLetter = "m";
                     break;
                 case DayOfWeek.Friday:
-                    noun = "k";
+                    weekdayLetter = "k";
                     break;
                 case DayOfWeek.Saturday:
-                    noun = "d";
+                    weekdayLetter = "d";
                     break;
                 case DayOfWeek.Sunday:
-                    noun = "n";
+                    weekdayLetter = "n";
                     break;
             }
             // The tag joins the fixed prefix, the year minus 2018, the month and day as MMdd, the
             // lowercased first letter of the invariant-culture month abbreviation and the weekday
             // letter. Invariant culture keeps that letter the same on any machine locale; "Mar",
             // for example, gives "m".
-            Hashtag = $"#おは戦{now.Year - 2018}{now.ToString("MMdd")}{now.ToString("MMM", System.Globalization.CultureInfo.InvariantCulture)[0].ToString().ToLower()}{noun}";
+            Hashtag = $"#おは戦{now.Year - 2018}{now.ToString("MMdd")}{now.ToString("MMM", System.Globalization.CultureInfo.InvariantCulture)[0].ToString().ToLower()}{weekdayLetter}";
             Dispatcher.Invoke(() =>
             {
                 TbxHashtag.Text = Hashtag;

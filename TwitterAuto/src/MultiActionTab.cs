@@ -125,10 +125,10 @@ namespace TwitterAuto
             this.Dispatcher.Invoke(() =>
             {
                 RtbReply.RepliesList.Clear();
-                foreach (var i in list)
+                foreach (var item in list)
                 {
-                    i.Number = RtbReply.RepliesList.Count + 1;
-                    RtbReply.RepliesList.Add(i);
+                    item.Number = RtbReply.RepliesList.Count + 1;
+                    RtbReply.RepliesList.Add(item);
                 }
             });
         }

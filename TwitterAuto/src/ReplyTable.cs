@@ -224,13 +224,13 @@ namespace TwitterAuto
                 RepliesList.Clear();
             });
 
-            foreach (var value in rows)
+            foreach (var row in rows)
             {
-                if (value.Length < 1)
+                if (row.Length < 1)
                 {
                     continue;
                 }
-                var comment = value[0];
+                var comment = row[0];
                 if (string.IsNullOrEmpty(comment))
                 {
                     continue;

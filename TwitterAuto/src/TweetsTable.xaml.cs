@@ -128,16 +128,16 @@ namespace TwitterAuto
                 // Clearing first makes imported rows number from 1 again.
                 TweetsList.Clear();
             });
-            foreach (var i in rows)
+            foreach (var row in rows)
             {
                 // Rows with fewer than three fields are skipped, and fields after the third are
                 // ignored. Column order is text, images, video, the same order ExportTweets
                 // writes.
-                if (i.Length >= 3)
+                if (row.Length >= 3)
                 {
-                    var text = i[0];
-                    var images = i[1];
-                    var video = i[2];
+                    var text = row[0];
+                    var images = row[1];
+                    var video = row[2];
                     // A row whose three fields are all empty adds nothing and uses up no number.
                     // Otherwise Number is Count + 1 at that moment, so after two rows the next one
                     // gets 3.
@@ -167,21 +167,21 @@ namespace TwitterAuto
         /// </summary>
         private void ExportTweets(string filePath)
         {
-            var sl = new List<string>
+            var lines = new List<string>
             {
                 "テキスト,画像,ビデオ/GIF"
             };
             foreach (var tweet in Dispatcher.Invoke(() => TweetsList.ToList()))
             {
-                var tl = new List<string>();
-                tl.Add(tweet.Text.ToCsvValue());
-                tl.Add(tweet.Images.ToCsvValue());
-                tl.Add(tweet.Video.ToCsvValue());
-                sl.Add(string.Join(",", tl));
+                var line = new List<string>();
+                line.Add(tweet.Text.ToCsvValue());
+                line.Add(tweet.Images.ToCsvValue());
+                line.Add(tweet.Video.ToCsvValue());
+                lines.Add(string.Join(",", line));
             }
             try
             {
-                File.WriteAllLines(filePath, sl, Encoding.UTF8);
+                File.WriteAllLines(filePath, lines, Encoding.UTF8);
             }
             catch (Exception e)
             {
@@ -212,19 +212,19 @@ namespace TwitterAuto
         /// </summary>
         private void BtnAddTweets_Click(object sender, RoutedEventArgs e)
         {
-            var sdlg = new System.Windows.Forms.OpenFileDialog
+            var dialog = new System.Windows.Forms.OpenFileDialog
             {
                 Title = "Twitter Auto",
                 Filter = "Media files (" + string.Join("; ", EXTENSION.MEDIA) + ") | " + string.Join("; ", EXTENSION.MEDIA),
                 Multiselect = true
             };
 
-            if (sdlg.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+            if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
-                foreach (string filePath in sdlg.FileNames)
+                foreach (string filePath in dialog.FileNames)
                 {
-                    var fileExtention = "*" + Path.GetExtension(filePath).ToLower();
-                    if (EXTENSION.IMAGE.Contains(fileExtention))
+                    var extension = "*" + Path.GetExtension(filePath).ToLower();
+                    if (EXTENSION.IMAGE.Contains(extension))
                     {
                         TweetsList.Add(new TweetModel
                         {
@@ -233,7 +233,7 @@ namespace TwitterAuto
                             IsEditing = true
                         });
                     }
-                    else if (EXTENSION.VIDEO.Contains(fileExtention) || EXTENSION.GIF.Contains(fileExtention))
+                    else if (EXTENSION.VIDEO.Contains(extension) || EXTENSION.GIF.Contains(extension))
                     {
                         TweetsList.Add(new TweetModel
                         {
@@ -282,15 +282,15 @@ namespace TwitterAuto
                     return;
                 }
             }
-            var sdlg = new System.Windows.Forms.OpenFileDialog
+            var dialog = new System.Windows.Forms.OpenFileDialog
             {
                 Filter = "CSV ファイル（* .csv）|*.csv"
             };
-            if (sdlg.ShowDialog() != System.Windows.Forms.DialogResult.OK)
+            if (dialog.ShowDialog() != System.Windows.Forms.DialogResult.OK)
             {
                 return;
             }
-            var path = sdlg.FileName;
+            var path = dialog.FileName;
             new Thread(() =>
             {
                 ImportTweets(path);
@@ -306,16 +306,16 @@ namespace TwitterAuto
         /// </summary>
         private void BtnExportTweets_Click(object sender, RoutedEventArgs e)
         {
-            var sdlg = new System.Windows.Forms.SaveFileDialog
+            var dialog = new System.Windows.Forms.SaveFileDialog
             {
                 Filter = "CSV ファイル（* .csv）|*.csv",
                 FileName = "TwitterAuto"
             };
-            if (sdlg.ShowDialog() != System.Windows.Forms.DialogResult.OK)
+            if (dialog.ShowDialog() != System.Windows.Forms.DialogResult.OK)
             {
                 return;
             }
-            var path = sdlg.FileName;
+            var path = dialog.FileName;
             new Thread(() =>
             {
                 ExportTweets(path);
@@ -392,8 +392,8 @@ namespace TwitterAuto
         /// </summary>
         private void TweetImages_PreviewTextInput(object sender, TextCompositionEventArgs e)
         {
-            var e_s = sender as Control;
-            var model = e_s.DataContext as TweetModel;
+            var control = sender as Control;
+            var model = control.DataContext as TweetModel;
             if (!string.IsNullOrEmpty(model.Video))
             {
                 e.Handled = true;
@@ -406,8 +406,8 @@ namespace TwitterAuto
         /// </summary>
         private void TweetImages_PreviewKeyDown(object sender, KeyEventArgs e)
         {
-            var e_s = sender as Control;
-            var model = e_s.DataContext as TweetModel;
+            var control = sender as Control;
+            var model = control.DataContext as TweetModel;
             if (!string.IsNullOrEmpty(model.Video))
             {
                 e.Handled = true;
@@ -420,23 +420,23 @@ namespace TwitterAuto
         /// </summary>
         private void BtnSelectTweetImages_Click(object sender, RoutedEventArgs e)
         {
-            var sender_p = ((sender as Button).Parent as Grid).DataContext as TweetModel;
-            if (!string.IsNullOrEmpty(sender_p.Video))
+            var tweet = ((sender as Button).Parent as Grid).DataContext as TweetModel;
+            if (!string.IsNullOrEmpty(tweet.Video))
             {
                 MessageBox.Show("画像と動画の両方を投稿することはできません。");
                 return;
             }
-            var sdlg = new System.Windows.Forms.OpenFileDialog
+            var dialog = new System.Windows.Forms.OpenFileDialog
             {
                 Filter = "Image files (" + string.Join("; ", EXTENSION.IMAGE) + ") |" + string.Join("; ", EXTENSION.IMAGE),
                 Multiselect = true
             };
-            if (sdlg.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+            if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
                 // Images live in one string with paths separated by Environment.NewLine. Empty
                 // entries are dropped before counting.
-                var images = sender_p.Images.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries).ToList();
-                images.AddRange(sdlg.FileNames);
+                var images = tweet.Images.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries).ToList();
+                images.AddRange(dialog.FileNames);
                 // Keeps the first four entries. For example, 3 existing plus 2 picked makes 5: the
                 // message is shown, and the 3 existing paths and the first picked path remain.
                 if (images.Count > 4)
@@ -444,7 +444,7 @@ namespace TwitterAuto
                     MessageBox.Show("アップロードできる画像は4つまでです。");
                     images.RemoveRange(4, images.Count - 4);
                 }
-                sender_p.Images = string.Join(Environment.NewLine, images);
+                tweet.Images = string.Join(Environment.NewLine, images);
             }
         }
 
@@ -458,8 +458,8 @@ namespace TwitterAuto
         /// </summary>
         private void TweetVideo_PreviewTextInput(object sender, TextCompositionEventArgs e)
         {
-            var e_s = sender as Control;
-            var model = e_s.DataContext as TweetModel;
+            var control = sender as Control;
+            var model = control.DataContext as TweetModel;
             if (!string.IsNullOrEmpty(model.Images))
             {
                 e.Handled = true;
@@ -472,19 +472,19 @@ namespace TwitterAuto
         /// </summary>
         private void BtnSelectTweetVideo_Click(object sender, RoutedEventArgs e)
         {
-            var sender_p = ((sender as Button).Parent as Grid).DataContext as TweetModel;
-            if (!string.IsNullOrEmpty(sender_p.Images))
+            var tweet = ((sender as Button).Parent as Grid).DataContext as TweetModel;
+            if (!string.IsNullOrEmpty(tweet.Images))
             {
                 MessageBox.Show("画像と動画の両方を投稿することはできません。");
                 return;
             }
-            var sdlg = new System.Windows.Forms.OpenFileDialog
+            var dialog = new System.Windows.Forms.OpenFileDialog
             {
                 Filter = "Video files (" + string.Join("; ", EXTENSION.VIDEO) + ") | " + string.Join("; ", EXTENSION.VIDEO) + " | Gif files (" + string.Join("; ", EXTENSION.GIF) + ") | " + string.Join("; ", EXTENSION.GIF)
             };
-            if (sdlg.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+            if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
-                sender_p.Video = sdlg.FileName;
+                tweet.Video = dialog.FileName;
             }
         }
 
@@ -496,36 +496,36 @@ namespace TwitterAuto
         {
             // The row's action buttons sit in a StackPanel whose DataContext is that row's
             // TweetModel.
-            var sender_p = ((sender as Button).Parent as StackPanel).DataContext as TweetModel;
-            sender_p.IsEditing = true;
-            sender_p.Status = STATUS_TYPE.IDLE;
+            var tweet = ((sender as Button).Parent as StackPanel).DataContext as TweetModel;
+            tweet.IsEditing = true;
+            tweet.Status = STATUS_TYPE.IDLE;
         }
 
         private void BtnConfirmTweet_Click(object sender, RoutedEventArgs e)
         {
-            var sender_p = ((sender as Button).Parent as StackPanel).DataContext as TweetModel;
+            var tweet = ((sender as Button).Parent as StackPanel).DataContext as TweetModel;
             // A row with no text, images or video cannot be confirmed and stays editable.
-            if (string.IsNullOrEmpty(sender_p.Text) && string.IsNullOrEmpty(sender_p.Images) && string.IsNullOrEmpty(sender_p.Video))
+            if (string.IsNullOrEmpty(tweet.Text) && string.IsNullOrEmpty(tweet.Images) && string.IsNullOrEmpty(tweet.Video))
             {
                 MessageBox.Show("テキスト、画像、またはビデオを入力してください。");
                 return;
             }
-            sender_p.IsEditing = false;
-            TweetUpdated?.Invoke(this, sender_p);
+            tweet.IsEditing = false;
+            TweetUpdated?.Invoke(this, tweet);
         }
 
         private void BtnDeleteTweet_Click(object sender, RoutedEventArgs e)
         {
-            var sender_p = ((sender as Button).Parent as StackPanel).DataContext as TweetModel;
-            TweetsList.Remove(sender_p);
+            var tweet = ((sender as Button).Parent as StackPanel).DataContext as TweetModel;
+            TweetsList.Remove(tweet);
             // The removed row had Number n at index n-1, and Remove shifts every later row down to
             // start at index n-1. For example, deleting row 2 of 4 moves rows 3 and 4 to indices 1
             // and 2, and they become 2 and 3.
-            for (var i = sender_p.Number - 1; i < TweetsList.Count; i++)
+            for (var i = tweet.Number - 1; i < TweetsList.Count; i++)
             {
                 TweetsList[i].Number--;
             }
-            TweetDeleted?.Invoke(this, sender_p);
+            TweetDeleted?.Invoke(this, tweet);
         }
 
         #endregion
@@ -541,10 +541,10 @@ namespace TwitterAuto
             // The button lives in the row template, so its DataContext is the source row. Its text
             // is copied to every row still in editing, itself included, while locked rows keep
             // their text.
-            var caption = (((sender as Control).DataContext as TweetModel).Text);
-            foreach (var i in TweetsList.Where(p => p.IsEditing))
+            var caption = ((sender as Control).DataContext as TweetModel).Text;
+            foreach (var tweet in TweetsList.Where(p => p.IsEditing))
             {
-                i.Text = caption;
+                tweet.Text = caption;
             }
         }
 

@@ -371,47 +371,47 @@ namespace TwitterAuto
         /// </summary>
         private void UpdateProfileUI()
         {
-            new Thread((ThreadStart)delegate
+            new Thread(() =>
             {
                 UCCustomTweet.UpdateProfile(AccountModel);
             }).Start();
-            new Thread((ThreadStart)delegate
+            new Thread(() =>
             {
                 TabMorning.UpdateProfile(AccountModel);
             }).Start();
-            new Thread((ThreadStart)delegate
+            new Thread(() =>
             {
                 UCCustomDMNewFollower.UpdateProfile(AccountModel);
             }).Start();
-            new Thread((ThreadStart)delegate
+            new Thread(() =>
             {
                 UCCustomDMFollower.UpdateProfile(AccountModel);
             }).Start();
-            new Thread((ThreadStart)delegate
+            new Thread(() =>
             {
                 UCCustomLike.UpdateProfile(AccountModel);
             }).Start();
-            new Thread((ThreadStart)delegate
+            new Thread(() =>
             {
                 UCCustomFollow.UpdateProfile(AccountModel);
             }).Start();
-            new Thread((ThreadStart)delegate
+            new Thread(() =>
             {
                 UCCustomUnfollow.UpdateProfile(AccountModel);
             }).Start();
-            new Thread((ThreadStart)delegate
+            new Thread(() =>
             {
                 UCCustomReply.UpdateProfile(AccountModel);
             }).Start();
-            new Thread((ThreadStart)delegate
+            new Thread(() =>
             {
                 UCCustomRetweet.UpdateProfile(AccountModel);
             }).Start();
-            new Thread((ThreadStart)delegate
+            new Thread(() =>
             {
                 TabMultiAction.UpdateProfile(AccountModel);
             }).Start();
-            new Thread((ThreadStart)delegate
+            new Thread(() =>
             {
                 TabComment.UpdateProfile(AccountModel);
             }).Start();
@@ -423,51 +423,51 @@ namespace TwitterAuto
         /// </summary>
         private void UpdateConfigByAccount()
         {
-            new Thread((ThreadStart)delegate
+            new Thread(() =>
             {
                 UpdateTweetConfig();
             }).Start();
-            new Thread((ThreadStart)delegate
+            new Thread(() =>
             {
                 UpdateDMNewFollowerConfig();
             }).Start();
-            new Thread((ThreadStart)delegate
+            new Thread(() =>
             {
                 UpdateDMFollowerConfig();
             }).Start();
-            new Thread((ThreadStart)delegate
+            new Thread(() =>
             {
                 UpdateLikeConfig();
             }).Start();
-            new Thread((ThreadStart)delegate
+            new Thread(() =>
             {
                 UpdateLikeNewTweetConfig();
             }).Start();
-            new Thread((ThreadStart)delegate
+            new Thread(() =>
             {
                 UpdateFollowConfig();
             }).Start();
-            new Thread((ThreadStart)delegate
+            new Thread(() =>
             {
                 UpdateUnfollowConfig();
             }).Start();
-            new Thread((ThreadStart)delegate
+            new Thread(() =>
             {
                 UpdateAutoUnfollowConfig();
             }).Start();
-            new Thread((ThreadStart)delegate
+            new Thread(() =>
             {
                 UpdateReplyConfig();
             }).Start();
-            new Thread((ThreadStart)delegate
+            new Thread(() =>
             {
                 UpdateRetweetUserConfig();
             }).Start();
-            new Thread((ThreadStart)delegate
+            new Thread(() =>
             {
                 UpdateRetweetTweetConfig();
             }).Start();
-            new Thread((ThreadStart)delegate
+            new Thread(() =>
             {
                 TabMorning.Config = SQL.GetMorningConfig(AccountModel) ?? new MorningConfigModel();
                 // As in the other loaders, the tab is enabled only when the account has a RestID.
@@ -476,7 +476,7 @@ namespace TwitterAuto
                 SQL.ReadMorningTweetsTable(ref list, AccountModel);
                 TabMorning.UpdateTweetsList(list);
             }).Start();
-            new Thread((ThreadStart)delegate
+            new Thread(() =>
             {
                 TabMultiAction.Config = SQL.GetMultiActionConfig(AccountModel) ?? new MultiActionConfigModel();
                 TabMultiAction.UpdateConfig(!string.IsNullOrEmpty(AccountModel.RestID));
@@ -484,7 +484,7 @@ namespace TwitterAuto
                 SQL.ReadMultiActionRepliesTable(ref list, AccountModel);
                 TabMultiAction.UpdateRepliesList(list);
             }).Start();
-            new Thread((ThreadStart)delegate
+            new Thread(() =>
             {
                 TabComment.Config = SQL.GetCommentConfig(AccountModel) ?? new CommentConfigModel();
                 TabComment.UpdateConfig(!string.IsNullOrEmpty(AccountModel.RestID));
@@ -505,7 +505,7 @@ namespace TwitterAuto
 
         private void UpdateProfileEnabled(bool isEnabled)
         {
-            Dispatcher.Invoke((Action)(delegate
+            Dispatcher.Invoke(() =>
             {
                 UCCustomTweet.GrdAccount.IsEnabled = isEnabled;
                 TabMorning.UCCustom.GrdAccount.IsEnabled = isEnabled;
@@ -518,7 +518,7 @@ namespace TwitterAuto
                 UCCustomRetweet.GrdAccount.IsEnabled = isEnabled;
                 TabMultiAction.UCCustom.GrdAccount.IsEnabled = isEnabled;
                 TabComment.UCCustom.GrdAccount.IsEnabled = isEnabled;
-            }));
+            });
         }
 
         /// <summary>
@@ -546,7 +546,7 @@ namespace TwitterAuto
             string uriString = REG.Settings.TwitterApiUrl + "/oauth/authenticate?oauth_token=" + Twitter.AccountInfor.OAuthInfor.GetTokenResponse();
             try
             {
-                Dispatcher.Invoke((Action)delegate
+                Dispatcher.Invoke(() =>
                 {
                     TwlLogin.WbrAuthBrowser.Navigate(new Uri(uriString));
                 });
@@ -576,7 +576,7 @@ namespace TwitterAuto
             string uriString = REG.Settings.TwitterApiUrl + "/oauth/authenticate?oauth_token=" + TwitterV2.AccountInfor.OAuthInfor.GetTokenResponse();
             try
             {
-                Dispatcher.Invoke((Action)delegate
+                Dispatcher.Invoke(() =>
                 {
                     TwlLogin.WbrAuthBrowser.Navigate(new Uri(uriString));
                 });
@@ -606,11 +606,11 @@ namespace TwitterAuto
         /// </summary>
         private void BtnLogin_Click(object sender, RoutedEventArgs e)
         {
-            Dispatcher.Invoke((Action)delegate
+            Dispatcher.Invoke(() =>
             {
                 AslAccountSelect.Visibility = Visibility.Visible;
             });
-            new Thread((ThreadStart)delegate
+            new Thread(() =>
             {
                 AslAccountSelect.InitAccountsList();
                 AslAccountSelect.UpdateAccountStates(Twitter);
@@ -631,7 +631,7 @@ namespace TwitterAuto
 
         private void BtnUpdateFriend_Click(object sender, RoutedEventArgs e)
         {
-            new Thread((ThreadStart)delegate
+            new Thread(() =>
             {
                 CheckAccountAuthenticated();
             }).Start();
@@ -643,12 +643,12 @@ namespace TwitterAuto
         /// </summary>
         private void AslAccountSelect_NewAccountSelected(object sender, EventArgs e)
         {
-            Dispatcher.Invoke((Action)delegate
+            Dispatcher.Invoke(() =>
             {
                 AslAccountSelect.Visibility = Visibility.Hidden;
                 TwlLogin.Visibility = Visibility.Visible;
             });
-            new Thread((ThreadStart)delegate
+            new Thread(() =>
             {
                 InitTwitterLogin();
             }).Start();
@@ -661,7 +661,7 @@ namespace TwitterAuto
         private void AslAccountSelect_AccountSelected(object sender, AccountModel e)
         {
             AccountModel = e;
-            Dispatcher.Invoke((Action)delegate
+            Dispatcher.Invoke(() =>
             {
                 AslAccountSelect.Visibility = Visibility.Hidden;
             });
@@ -669,7 +669,7 @@ namespace TwitterAuto
             Twitter.AccountInfor.OAuthInfor.AccessSecret = AccountModel.AccessTokenSecret;
             TwitterV2.AccountInfor.OAuthInfor.AccessToken = AccountModel.AccessTokenV2;
             TwitterV2.AccountInfor.OAuthInfor.AccessSecret = AccountModel.AccessTokenSecretV2;
-            new Thread((ThreadStart)delegate
+            new Thread(() =>
             {
                 if (CheckAccountAuthenticated() && CheckAccountAuthenticatedV2())
                 {
@@ -681,7 +681,7 @@ namespace TwitterAuto
                 else
                 {
                     // On failure the picker is shown again so another account can be chosen.
-                    Dispatcher.Invoke((Action)delegate
+                    Dispatcher.Invoke(() =>
                     {
                         AslAccountSelect.Visibility = Visibility.Visible;
                     });
@@ -699,11 +699,11 @@ namespace TwitterAuto
         private void BtnTwlLoginSend_Click(object sender, RoutedEventArgs e)
         {
             string code = TwlLogin.TbxCode.Text;
-            new Thread((ThreadStart)delegate
+            new Thread(() =>
             {
                 if (IsLoggingInV2)
                 {
-                    Dispatcher.Invoke((Action)delegate
+                    Dispatcher.Invoke(() =>
                     {
                         TwlLogin.BtnSend.IsEnabled = false;
                         TwlLogin.TbxCode.IsEnabled = false;
@@ -714,7 +714,7 @@ namespace TwitterAuto
                     TwitterV2.AccountInfor.OAuthInfor.UpdateTokenResponse2();
                     if (CheckAccountAuthenticatedV2())
                     {
-                        Dispatcher.Invoke((Action)delegate
+                        Dispatcher.Invoke(() =>
                         {
                             TwlLogin.TbxStatusBar.Text = "正常にログインしました。";
                             TwlLogin.Visibility = Visibility.Hidden;
@@ -724,13 +724,13 @@ namespace TwitterAuto
                     }
                     else
                     {
-                        Dispatcher.Invoke((Action)delegate
+                        Dispatcher.Invoke(() =>
                         {
                             TwlLogin.TbxStatusBar.Text = "ログインに失敗しました。";
                         });
                         InitTwitterLoginV2();
                     }
-                    Dispatcher.Invoke((Action)delegate
+                    Dispatcher.Invoke(() =>
                     {
                         TwlLogin.BtnSend.IsEnabled = true;
                         TwlLogin.TbxCode.IsEnabled = true;
@@ -739,7 +739,7 @@ namespace TwitterAuto
                 }
                 else
                 {
-                    Dispatcher.Invoke((Action)delegate
+                    Dispatcher.Invoke(() =>
                     {
                         TwlLogin.BtnSend.IsEnabled = false;
                         TwlLogin.TbxCode.IsEnabled = false;
@@ -755,13 +755,13 @@ namespace TwitterAuto
                     }
                     else
                     {
-                        Dispatcher.Invoke((Action)delegate
+                        Dispatcher.Invoke(() =>
                         {
                             TwlLogin.TbxStatusBar.Text = "ログインに失敗しました。";
                         });
                         InitTwitterLogin();
                     }
-                    Dispatcher.Invoke((Action)delegate
+                    Dispatcher.Invoke(() =>
                     {
                         TwlLogin.BtnSend.IsEnabled = true;
                         TwlLogin.TbxCode.IsEnabled = true;
@@ -798,7 +798,7 @@ namespace TwitterAuto
             System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
             Directory.CreateDirectory(WorkDirectory);
             LOG.InitLogger(WorkDirectory);
-            new Thread((ThreadStart)delegate
+            new Thread(() =>
             {
                 SQL.Initialize(WorkDirectory);
                 while (!SQL.CheckUpgradeFinished())
@@ -816,7 +816,7 @@ namespace TwitterAuto
                 {
                     UpdateTwitterKey();
                 }
-                Dispatcher.Invoke((Action)delegate
+                Dispatcher.Invoke(() =>
                 {
                     GrdUpgradeDB.Visibility = Visibility.Hidden;
                 });

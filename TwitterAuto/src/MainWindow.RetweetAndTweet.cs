@@ -668,7 +668,7 @@ namespace TwitterAuto
             var dueSchedules = TweetScheduleList.Where(s => s.IsEditing == false && s.Time.Hour == now.Hour && s.Time.Minute == now.Minute);
             // Type 0 posts on every tick. Type 1 posts only in a minute with at least one match,
             // and posts a single tweet however many entries match.
-            if (TweetConfig.TweetTimeType != 1 || dueSchedules.Count() > 0) //ランダム方式、または分毎の設定件数が一つ以上
+            if (TweetConfig.TweetTimeType != TIME_TYPE.SCHEDULE || dueSchedules.Count() > 0) //ランダム方式、または分毎の設定件数が一つ以上
             {
                 var errorText = "";
 
@@ -721,7 +721,7 @@ namespace TwitterAuto
                             {
                                 // Reads id_str of the new post. If parsing fails, id stays null
                                 // and nothing is queued for re-sharing.
-                                id = (string)((JObject)JObject.Parse(errorText)).SelectToken("id_str", false);
+                                id = (string)JObject.Parse(errorText).SelectToken("id_str", false);
                             }
                             catch { }
                             if (string.IsNullOrEmpty(id) == false)
@@ -753,7 +753,7 @@ namespace TwitterAuto
                         AddTweetLog(limitedError);
                     try
                     {
-                        var jObject = (JObject)JObject.Parse(errorText);
+                        var jObject = JObject.Parse(errorText);
                         var errors = (JArray)jObject.SelectToken("errors", false) ?? new JArray();
                         foreach (var item in errors)
                         {
@@ -771,7 +771,7 @@ namespace TwitterAuto
                     catch { }
                 }
                 // Every other result is logged and follows the normal schedule.
-                AddTweetLog($"[{currentTweet.Number}] {(isSuccess ? $"成功" : $"エラー - {errorText}")}");
+                AddTweetLog($"[{currentTweet.Number}] {(isSuccess ? "成功" : $"エラー - {errorText}")}");
                 goto schedule_next;
                 #endregion
 
@@ -796,9 +796,9 @@ namespace TwitterAuto
             if (IdleTweetsList.Count == 0 && TweetConfig.Loop == false)
                 goto is_done;
             // Random mode waits IntervalMin..IntervalMax minutes.
-            if (TweetConfig.TweetTimeType == 0)//ランダム方式
+            if (TweetConfig.TweetTimeType == TIME_TYPE.INTERVAL)//ランダム方式
                 TweetTimer.Interval = Utilities.Random(TweetConfig.IntervalMin, TweetConfig.IntervalMax) * 60 * 1000;
-            else if (TweetConfig.TweetTimeType == 1)//時間方式
+            else if (TweetConfig.TweetTimeType == TIME_TYPE.SCHEDULE)//時間方式
             {
                 // Time mode wakes at the start of the next minute: from 10:15:42.300 the target is
                 // 10:16:00, so 17,700 ms. This keeps one tick per minute, so every scheduled
@@ -858,7 +858,7 @@ namespace TwitterAuto
                     tweetRTInfo.Count++;
                     if (tweetRTInfo.Count >= tweetRTInfo.Interval)
                     {
-                        tweetRTInfo.Interval = Utilities.Random(TweetConfig.RTIntervalMin, TweetConfig.RTIntervalMax); ;
+                        tweetRTInfo.Interval = Utilities.Random(TweetConfig.RTIntervalMin, TweetConfig.RTIntervalMax);
                         tweetRTInfo.Count = 0;
                         // Found by Timestamp. The entry is dropped when its prepared tweet is gone
                         // or AutoRT is off, and the timer stops once the list is empty.
@@ -881,7 +881,7 @@ namespace TwitterAuto
                             // Network calls run on their own thread, so neither the lock nor the
                             // timer thread waits on them. The closure captures this entry and its
                             // prepared tweet.
-                            new Thread(new ThreadStart(() =>
+                            new Thread(() =>
                             {
                                 // If the lookup fails, info is null and the tweet is retweeted
                                 // directly.
@@ -906,7 +906,7 @@ namespace TwitterAuto
                                     AddTweetLog($"[{tweetModel.Number}][{tweetRTInfo.TweetID}] 成功");
                                 else if (CheckTwitterKeyLimited(out var error))
                                     AddTweetLog(error);
-                            })).Start();
+                            }).Start();
                         }
                     }
                     i++;

@@ -233,7 +233,7 @@ namespace TwitterAuto
         private void UpdateUIByTweetRunning(bool isRunning)
         {
             IsTweetRunning = isRunning;
-            Dispatcher.Invoke(new Action(() =>
+            Dispatcher.Invoke(() =>
             {
                 BtnRunTweet.Content = isRunning ? "◼ 停止" : "▶ スタート";
                 BtnRunTweet.Foreground = isRunning ? System.Windows.Media.Brushes.Red : System.Windows.Media.Brushes.LimeGreen;
@@ -251,7 +251,7 @@ namespace TwitterAuto
                 BtnEditTweets.IsEnabled = !isRunning;
                 BtnConfirmTweets.IsEnabled = !isRunning;
                 BtnDeleteTweets.IsEnabled = !isRunning;
-            }));
+            });
             UpdateAccountByRunning();
         }
 

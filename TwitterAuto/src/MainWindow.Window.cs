@@ -166,7 +166,7 @@ namespace TwitterAuto
 			// area, Height is 884 and Width is 884 × 1920 / 1080 ≈ 1571.6, and the window is then
 			// centred.
 			Height = SystemParameters.WorkArea.Height * 0.85;
-			Width = Height * (double)1920 / (double)1080;
+			Width = Height * 1920 / 1080;
 
 			Left = SystemParameters.WorkArea.Width / 2 - Width / 2;
 			Top = SystemParameters.WorkArea.Height / 2 - Height / 2;
@@ -185,7 +185,7 @@ namespace TwitterAuto
 		{
 			// The layout is scaled uniformly against a 1920-pixel design width; at a width of
 			// 1571.6 the scale is about 0.819 on both axes, so the content keeps its proportions.
-			var scale = e.NewSize.Width / (double)1920;
+			var scale = e.NewSize.Width / 1920;
 
 			GrdMain.LayoutTransform = new ScaleTransform(scale, scale);
 		}

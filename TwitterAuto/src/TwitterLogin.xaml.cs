@@ -43,7 +43,7 @@ namespace TwitterAuto
 
         private void WbrAuthBrowser_Navigated(object sender, NavigationEventArgs e)
         {
-            TbxBrowserUri.Text = WbrAuthBrowser.Source.AbsoluteUri.ToString();
+            TbxBrowserUri.Text = WbrAuthBrowser.Source.AbsoluteUri;
             // Only stops the spinning; the progress bar stays visible.
             PrbProgressBar.IsIndeterminate = false;
         }

@@ -283,7 +283,7 @@ namespace TwitterAuto
 		{
 			// Requests one fixed tweet id; the returned JSON is not used, and only the message box
 			// confirms that the call returned.
-			Twitter.GetTweetInfor("1681954139683815424", out var jsonStr);
+			Twitter.GetTweetInfor("1681954139683815424", out _);
 			MessageBox.Show("TEST");
 		}
 
